@@ -287,8 +287,8 @@ namespace ZalmeLix
                     return new Tuple<Int32, Single>(i, ave2);
                 else
                 {
-                    ave1flat -= SearchArr[i - size];
-                    ave2flat -= SearchArr[i];
+                    ave1flat -= SearchArr[i];
+                    ave2flat -= SearchArr[i + size];
                 }
             }
             return new Tuple<Int32, Single>(0, 0);

@@ -111,10 +111,11 @@ namespace ZalmeLix.HDR
             }
             else
             {
-                // exp is the smallest power of two at or above the largest channel. For a maximum
-                // of 5, log2 is about 2.32, so exp is 3 and the scale is 256/8 = 32. The 5 then
-                // becomes 160 and the exponent byte is 131.
-                int exp = (int)(Math.Ceiling(Math.Log(maxVal, 2)));
+                // exp is the smallest power of two above the largest channel, so that every
+                // mantissa stays below 256. For a maximum of 5, log2 is about 2.32, so exp is 3
+                // and the scale is 256/8 = 32. The 5 then becomes 160 and the exponent byte is 131;
+                // a maximum of 4 gives exp 3 as well, so 4 becomes 128.
+                int exp = (int)(Math.Floor(Math.Log(maxVal, 2))) + 1;
 
                 maxVal = ((double)256) / Math.Pow(((double)2), (double)exp);
 

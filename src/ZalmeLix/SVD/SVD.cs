@@ -42,7 +42,7 @@ namespace ZalmeLix.SVD
             // non-iterative centriod
             if (calculateCenter)
             {
-                PointF TempCentroid = Basic.UnSafe.FindCentroid(ImgArr, 0, new Rectangle(0, 0, sx - 1, sy - 1));
+                PointF TempCentroid = UnSafe.FindCentroid(ImgArr, 0, new Rectangle(0, 0, sx - 1, sy - 1));
                 PeakCol = TempCentroid.X;
                 PeakRow = TempCentroid.Y;
             }

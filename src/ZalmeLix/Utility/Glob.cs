@@ -47,7 +47,7 @@ namespace ZalmeLix.Utility
             if (bright)
                 for (int i = 0; i <= lMask.GetUpperBound(0); i++)
                     for (int j = 0; j <= lMask.GetUpperBound(1); j++)
-                        if (image[i, j] >= threshold)
+                        if (image[i, j] >= thresholdReal)
                             lMask[i, j] = 1;
                         else
                             lMask[i, j] = 0;
@@ -478,6 +478,27 @@ namespace ZalmeLix.Utility
         {
             locations = new List<Point>();
             locations.Add(initialLocation);
+        }
+    }
+
+    /// <summary>
+    /// One spot found by GlobMask: its centre, the scratch values that CreateGlobGrid's helpers
+    /// pass to one another, and its neighbours in the grid.
+    /// </summary>
+    public class GlobItem
+    {
+        /// <summary>
+        /// Mean of the spot's pixel locations
+        /// </summary>
+        public PointF Center;
+        public double Distance;
+        public double Angle;
+        public int index;
+        public GlobItem GlobLeft, GlobRight, GlobAbove, GlobBelow;
+
+        public GlobItem(List<Point> locations)
+        {
+            Center = new PointF((float)locations.Average(p => p.X), (float)locations.Average(p => p.Y));
         }
     }
 }
