@@ -51,6 +51,8 @@ namespace ZalmeLix.Tests
 
             // gamma 2: 255 * (5 / 10)^2 = 63.75
             AssertPixel(UnSafe.CreateBitmap(2, 0, 10, values, false, false, null), 1, 0, 63, 63, 63);
+            // from a minimum of 10 the range is 10, so 20 reaches full scale
+            AssertPixel(UnSafe.CreateBitmap(2, 10, 20, values, false, false, null), 2, 0, 255, 255, 255);
 
             Color[] table = new Color[256];
             for (int i = 0; i < 256; i++)

@@ -78,6 +78,15 @@ namespace ZalmeLix.Tests
             Assert.Same(grid[2, 1], grid[2, 2].GlobAbove);
             Assert.Same(grid[2, 2], grid[1, 2].GlobRight);
 
+            // two rows: one item is left in the pool at the top row's end, and it goes below it
+            List<GlobItem> twoRows = new List<GlobItem>();
+            foreach (int cx in xs)
+                foreach (int cy in new[] { 10, 25 })
+                    twoRows.Add(new GlobItem(new List<Point> { new Point(cx, cy) }));
+            Assert.True(Glob.CreateGlobGrid(twoRows, out grid, 60, 35));
+            Assert.Equal(new[] { 3, 2 }, new[] { grid.GetLength(0), grid.GetLength(1) });
+            Assert.Equal(new PointF(50, 25), grid[2, 1].Center);
+
             Assert.False(Glob.CreateGlobGrid(new List<GlobItem>(), out grid, 60, 50));
             Assert.Null(grid);
         }

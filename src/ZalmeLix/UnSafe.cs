@@ -378,7 +378,7 @@ namespace ZalmeLix
                     {
                         fixed (float* tpFloatArr = FloatArr)
                         {
-                            for (byte* ptByte = tpByteArr + ByteArr.Length, ptFloat = (((Byte*)tpFloatArr) + ByteArr.Length); ptByte != tpByteArr; *--ptFloat = *--ptByte);
+                            for (byte* ptByte = tpByteArr + FloatArr.Length * 4, ptFloat = (((Byte*)tpFloatArr) + FloatArr.Length * 4); ptByte != tpByteArr; *--ptFloat = *--ptByte);
                         }
                     }
                 }
@@ -426,7 +426,7 @@ namespace ZalmeLix
                     {
                         fixed (short* tpShortArr = ShortArr)
                         {
-                            for (byte* ptByte = tpByteArr + ByteArr.Length, ptShort = (((Byte*)tpShortArr) + ByteArr.Length); ptByte != tpByteArr; *--ptShort = *--ptByte);
+                            for (byte* ptByte = tpByteArr + ShortArr.Length * 2, ptShort = (((Byte*)tpShortArr) + ShortArr.Length * 2); ptByte != tpByteArr; *--ptShort = *--ptByte);
                         }
                     }
                 }
@@ -472,7 +472,7 @@ namespace ZalmeLix
                     {
                         fixed (Int32* tpImgArr = ImgArr)
                         {
-                            for (byte* ptByte = tpByteArr + ByteArr.Length, ptInt = (((Byte*)tpImgArr) + ByteArr.Length); ptByte != tpByteArr; *--ptInt = *--ptByte);
+                            for (byte* ptByte = tpByteArr + ImgArr.Length * 4, ptInt = (((Byte*)tpImgArr) + ImgArr.Length * 4); ptByte != tpByteArr; *--ptInt = *--ptByte);
                         }
                     }
                 }
@@ -1815,7 +1815,7 @@ namespace ZalmeLix
                 for (int x = 0; x <= NbrCols - 1; x++)
                 {
                     if ((Gamma != 1) & (LocalMinValue >= 0))
-                        RGBValue = 255 * (Single)Math.Pow((Math.Max(0, Values[x, y] - LocalMinValue) / LocalMaxValue), Gamma);
+                        RGBValue = 255 * (Single)Math.Pow((Math.Max(0, Values[x, y] - LocalMinValue) / (LocalMaxValue - LocalMinValue)), Gamma);
                     else
                         RGBValue = (Single)(Math.Max(0, Values[x, y] - LocalMinValue) * factor);
                     Result = (Byte)Math.Min(RGBValue, 255);
@@ -2046,7 +2046,7 @@ namespace ZalmeLix
                 byte* p = (byte*)(void*)scan0;
                 byte* o = (byte*)(void*)Overlay0;
                 int borderSkipPixels = bitmapStride - (bitmap.Width * 3);
-                int ObordeSkipPixels = bitmapStride - (Overlay.Width * 3);
+                int ObordeSkipPixels = overlayStride - (bitmap.Width * 3);
                 for (int y = 0; y < bitmap.Height; ++y)
                 {
                     for (int x = 0; x < bitmap.Width; ++x)

@@ -294,9 +294,10 @@ namespace ZalmeLix.Utility
             }
             );
 
-            // When the pool holds no more items than requested, the pool list itself is returned.
+            // When the pool holds no more items than requested, a copy of the whole pool is
+            // returned, so that removing the chosen items from the pool leaves the answer whole.
             if (numberClosest >= globPool.Count)
-                return globPool;
+                return new List<GlobItem>(globPool);
 
             List<GlobItem> answer = new List<GlobItem>();
             int maxIndex = 0;
