@@ -59,7 +59,7 @@ namespace ZalmeLix
 
         public static Double CalcStdDev(System.Double[] data, out Double average)
         {
-            Double bResult = 0, Average_Renamed = 0, AvgSum = 0;
+            Double bResult = 0, Mean = 0, AvgSum = 0;
             Int32 UpperBound = 0;
             average = 0;
             try
@@ -67,11 +67,11 @@ namespace ZalmeLix
                 UpperBound = data.Length;
                 if (UpperBound == 0)
                     return bResult;
-                Average_Renamed = Average(data);
+                Mean = Average(data);
                 for (Int32 i = 0; i < UpperBound; i++)
-                    AvgSum += Math.Pow(data[i] - Average_Renamed, 2);
+                    AvgSum += Math.Pow(data[i] - Mean, 2);
                 bResult = Math.Sqrt(SafeDivide(AvgSum, UpperBound));
-                average = Average_Renamed;
+                average = Mean;
             }
             catch (Exception)
             {
@@ -82,7 +82,7 @@ namespace ZalmeLix
 
         public static Single CalcStdDev(List<Single> data,out Single average)
         {
-            Single bResult = 0, Average_Renamed = 0, AvgSum = 0;
+            Single bResult = 0, Mean = 0, AvgSum = 0;
             Int32 UpperBound = 0;
             average = 0;
             try
@@ -90,11 +90,11 @@ namespace ZalmeLix
                 UpperBound = data.Count;
                 if (UpperBound == 0)
                     return bResult;
-                Average_Renamed = Average(data);
+                Mean = Average(data);
                 for (Int32 i = 0; i < UpperBound; i++)
-                    AvgSum += (Single)Math.Pow(data[i] - Average_Renamed, 2);
+                    AvgSum += (Single)Math.Pow(data[i] - Mean, 2);
                 bResult = (Single)Math.Sqrt(SafeDivide(AvgSum, (Single)UpperBound));
-                average = Average_Renamed;
+                average = Mean;
             }
             catch (Exception)
             {
@@ -194,13 +194,13 @@ namespace ZalmeLix
                 for (var j = min; j <= max; j++)
                     average += searchArr[j];
                 average /= size;
-                var toteschquare = 0.0f;
+                var totalSquare = 0.0f;
                 for (var j = min; j <= max; j++)
-                    toteschquare += (float)Math.Pow(searchArr[j] - average, 2);
-                toteschquare = (float)Math.Sqrt(toteschquare);
-                if (toteschquare <= maxStdDev)
+                    totalSquare += (float)Math.Pow(searchArr[j] - average, 2);
+                totalSquare = (float)Math.Sqrt(totalSquare);
+                if (totalSquare <= maxStdDev)
                     continue;
-                maxStdDev = toteschquare;
+                maxStdDev = totalSquare;
                 maxStdDevIndex = limit;
 
             }
@@ -848,7 +848,7 @@ namespace ZalmeLix
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
             int NbrRows = ImgArr.GetUpperBound(1) + 1;
             Single MaxValue = 0;
-            List<Single> QmloList = new List<Single>();
+            List<Single> ValuesList = new List<Single>();
 
             for (int i = ptCLeft; i <= ptCRight; i++)
             {
@@ -877,14 +877,14 @@ namespace ZalmeLix
                         int NbrPixels;
                         Value = GetBlockAvgCircle(ImgArr, DetRect,thresholdValue,out NbrPixels);
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
             }
 
             Single ave = 0;
-            Single StDev = CalcStdDev(QmloList,out ave);
-            VDValuesList = QmloList;
+            Single StDev = CalcStdDev(ValuesList,out ave);
+            VDValuesList = ValuesList;
             return StDev;
         }
 
@@ -908,7 +908,7 @@ namespace ZalmeLix
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
             int NbrRows = ImgArr.GetUpperBound(1) + 1;
             Single MaxValue = 0;
-            List<Single> QmloList = new List<Single>();
+            List<Single> ValuesList = new List<Single>();
 
             for (int i = ptCLeft; i <= ptCRight; i++)
             {
@@ -937,14 +937,14 @@ namespace ZalmeLix
                         int NbrPixels;
                         Value = GetBlockAvgCircle(ImgArr, DetRect,thresholdValue,out NbrPixels);
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
             }
 
             Single ave = 0;
-            Single StDev = CalcStdDev(QmloList,out ave);
-            VDValuesList = QmloList;
+            Single StDev = CalcStdDev(ValuesList,out ave);
+            VDValuesList = ValuesList;
             return StDev;
         }
 
@@ -1074,7 +1074,7 @@ namespace ZalmeLix
             int DetOvLap = (XRight - XLeft) * (YBottom - YTop);
             try
             {
-                List<Single> QmloList = new List<Single>();
+                List<Single> ValuesList = new List<Single>();
 
                 for (int i = XLeft; i <= XRight; i++)
                 {
@@ -1086,12 +1086,12 @@ namespace ZalmeLix
                         if (NbrPixels == 0)
                             continue;
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
                 Single ave = 0;
-                Single StDev = CalcStdDev(QmloList,out ave);
-                VDValuesList = QmloList;
+                Single StDev = CalcStdDev(ValuesList,out ave);
+                VDValuesList = ValuesList;
                 return StDev;
             }
             catch
@@ -1118,7 +1118,7 @@ namespace ZalmeLix
             int DetOvLap = (XRight - XLeft) * (YBottom - YTop);
             try
             {
-                List<Single> QmloList = new List<Single>();
+                List<Single> ValuesList = new List<Single>();
 
                 for (int i = XLeft; i <= XRight; i++)
                 {
@@ -1129,12 +1129,12 @@ namespace ZalmeLix
                         Single Value = GetBlockAvgCircle(ImgArr, DetRect,thresholdValue,out NbrPixels);
                         if (NbrPixels == 0) continue;
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
                 Single ave = 0;
-                Single StDev = CalcStdDev(QmloList,out ave);
-                VDValuesList = QmloList;
+                Single StDev = CalcStdDev(ValuesList,out ave);
+                VDValuesList = ValuesList;
                 return StDev;
             }
             catch
@@ -1324,7 +1324,7 @@ namespace ZalmeLix
             int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
-                List<Single> QmloList = new List<Single>();
+                List<Single> ValuesList = new List<Single>();
 
                 for (int i = ptCLeft; i <= ptCRight; i++)
                 {
@@ -1350,13 +1350,13 @@ namespace ZalmeLix
                         Value = GetBlockAvgCircle(ImgArr, DetRect,thresholdValue, out NbrPixels);
                         if (NbrPixels == 0) continue;
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
-                int i1 = QmloList.Count;
+                int i1 = ValuesList.Count;
                 Single ave = 0;
-                Single StDev = CalcStdDev(QmloList,out ave);
-                VDValuesList = QmloList;
+                Single StDev = CalcStdDev(ValuesList,out ave);
+                VDValuesList = ValuesList;
                 return StDev;
             }
             catch
@@ -1389,7 +1389,7 @@ namespace ZalmeLix
             int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
-                List<Single> QmloList = new List<Single>();
+                List<Single> ValuesList = new List<Single>();
 
                 for (int i = ptCLeft; i <= ptCRight; i++)
                 {
@@ -1415,13 +1415,13 @@ namespace ZalmeLix
                         Value = GetBlockAvgCircle(ImgArr, DetRect,thresholdValue, out NbrPixels);
                         if (NbrPixels == 0) continue;
                         if (Value!=0)
-                            QmloList.Add(Value);
+                            ValuesList.Add(Value);
                     }
                 }
-                int i1 = QmloList.Count;
+                int i1 = ValuesList.Count;
                 Single ave = 0;
-                Single StDev = CalcStdDev(QmloList,out ave);
-                VDValuesList = QmloList;
+                Single StDev = CalcStdDev(ValuesList,out ave);
+                VDValuesList = ValuesList;
                 return StDev;
             }
             catch
@@ -2046,7 +2046,7 @@ namespace ZalmeLix
                 byte* p = (byte*)(void*)scan0;
                 byte* o = (byte*)(void*)Overlay0;
                 int borderSkipPixels = bitmapStride - (bitmap.Width * 3);
-                int ObordeSkipPixels = overlayStride - (bitmap.Width * 3);
+                int overlayBorderSkipPixels = overlayStride - (bitmap.Width * 3);
                 for (int y = 0; y < bitmap.Height; ++y)
                 {
                     for (int x = 0; x < bitmap.Width; ++x)
@@ -2069,7 +2069,7 @@ namespace ZalmeLix
                     // at the end of a line, move the pointer further
                     // to skip the padding bytes of the stride
                     p = p + borderSkipPixels;
-                    o = o + ObordeSkipPixels;
+                    o = o + overlayBorderSkipPixels;
                 }
             }
 
