@@ -710,7 +710,6 @@ namespace ZalmeLix
             Single Value;
             Rectangle DetRect;
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             Single MaxValue = 0;
             MinValue = Single.MaxValue;
             for (int i = ptCLeft; i <= ptCRight; i++)
@@ -778,7 +777,6 @@ namespace ZalmeLix
             Single Value;
             Rectangle DetRect;
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             Single MaxValue = 0;
             MinValue = Single.MaxValue;
             for (int i = ptCLeft; i <= ptCRight; i++)
@@ -846,8 +844,6 @@ namespace ZalmeLix
             Single Value;
             Rectangle DetRect;
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
-            Single MaxValue = 0;
             List<Single> ValuesList = new List<Single>();
 
             for (int i = ptCLeft; i <= ptCRight; i++)
@@ -906,8 +902,6 @@ namespace ZalmeLix
             Single Value;
             Rectangle DetRect;
             Double RSqua = Math.Pow(((Rect.Bottom - Rect.Top) / 2.0), 2);
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
-            Single MaxValue = 0;
             List<Single> ValuesList = new List<Single>();
 
             for (int i = ptCLeft; i <= ptCRight; i++)
@@ -1071,7 +1065,6 @@ namespace ZalmeLix
             int XRight = Math.Min(NbrCols - 1, Rect.Right);
             int YTop = Math.Max(0, Rect.Top);
             int YBottom = Math.Min(NbrRows - 1, Rect.Bottom);
-            int DetOvLap = (XRight - XLeft) * (YBottom - YTop);
             try
             {
                 List<Single> ValuesList = new List<Single>();
@@ -1115,7 +1108,6 @@ namespace ZalmeLix
             int XRight = Math.Min(NbrCols - 1, Rect.Right);
             int YTop = Math.Max(0, Rect.Top);
             int YBottom = Math.Min(NbrRows - 1, Rect.Bottom);
-            int DetOvLap = (XRight - XLeft) * (YBottom - YTop);
             try
             {
                 List<Single> ValuesList = new List<Single>();
@@ -1170,7 +1162,6 @@ namespace ZalmeLix
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
                 for (int i = ptCLeft; i <= ptCRight; i++)
@@ -1245,7 +1236,6 @@ namespace ZalmeLix
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
                 for (int i = ptCLeft; i <= ptCRight; i++)
@@ -1321,7 +1311,6 @@ namespace ZalmeLix
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
                 List<Single> ValuesList = new List<Single>();
@@ -1353,7 +1342,6 @@ namespace ZalmeLix
                             ValuesList.Add(Value);
                     }
                 }
-                int i1 = ValuesList.Count;
                 Single ave = 0;
                 Single StDev = CalcStdDev(ValuesList,out ave);
                 VDValuesList = ValuesList;
@@ -1386,7 +1374,6 @@ namespace ZalmeLix
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
-            int NbrRows = ImgArr.GetUpperBound(1) + 1;
             try
             {
                 List<Single> ValuesList = new List<Single>();
@@ -1418,7 +1405,6 @@ namespace ZalmeLix
                             ValuesList.Add(Value);
                     }
                 }
-                int i1 = ValuesList.Count;
                 Single ave = 0;
                 Single StDev = CalcStdDev(ValuesList,out ave);
                 VDValuesList = ValuesList;
@@ -1458,7 +1444,6 @@ namespace ZalmeLix
 
         public static Single GetAvgValueWithDetector(Single[,] ImgArr, Int32 DetWidth, out Single MinValue, out Single MaxValue)
         {
-            Single retValue;
             try
             {
                 Int32 NbrCols = ImgArr.GetUpperBound(0) + 1;
@@ -1536,7 +1521,6 @@ namespace ZalmeLix
                 {
                     MinValue = 0;
                     MaxValue = 0;
-                    retValue = 0;
                     return 0;
                 }
 
@@ -1655,10 +1639,6 @@ namespace ZalmeLix
             Average += Stddev;
             OutMax = Math.Max(OutMax, Average);
             factor = 1 / OutMax;
-            int Nrows = TrisY.GetUpperBound(0) + 1;
-            int NCols = TrisY.GetUpperBound(1) + 1;
-            int XMax = TrisY.GetUpperBound(0);
-            int YMax = TrisY.GetUpperBound(1);
             for (int j = 0; j <= TrisY.GetUpperBound(1); j++)
             {
                 for (int k = 0; k <= TrisY.GetUpperBound(0); k++)

@@ -370,7 +370,7 @@ namespace ZalmeLix.Utility
 
             globIndex = 0;
 
-            int ri, rj, neighborIndex;
+            int rj, neighborIndex;
             // Merging acts as a flood fill: the j loop re-reads locations.Count, so pixels
             // appended from a merged neighbour are themselves scanned for neighbours in their 3x3
             // windows.
