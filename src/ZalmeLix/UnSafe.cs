@@ -347,7 +347,7 @@ namespace ZalmeLix
         {
             try
             {
-                Byte[] ByteArr = new Byte[(FloatArr.Length*4)/1];
+                Byte[] ByteArr = new Byte[FloatArr.Length*4];
                 unsafe
                 {
                     fixed (Byte* tpByteArr = ByteArr)
@@ -395,7 +395,7 @@ namespace ZalmeLix
         {
             try
             {
-                Byte[] ByteArr = new Byte[(ShortArr.Length*2)/1];
+                Byte[] ByteArr = new Byte[ShortArr.Length*2];
                 unsafe
                 {
                     fixed (Byte* tpByteArr = ByteArr)
@@ -442,7 +442,7 @@ namespace ZalmeLix
         {
             try
             {
-                Byte[] ByteArr = new Byte[(ImgArr.Length * 4)/1];
+                Byte[] ByteArr = new Byte[ImgArr.Length * 4];
                 unsafe
                 {
                     fixed (Byte* tpByteArr = ByteArr)
@@ -687,7 +687,7 @@ namespace ZalmeLix
             if (NbrPixels == 0)
                 return new ComplexF(0, 0);
             else
-                return Temp / (Single)NbrPixels;
+                return Temp / NbrPixels;
         }
         #endregion
 
@@ -1157,8 +1157,8 @@ namespace ZalmeLix
             Single SlopDot5;
             Single Value;
             PointF ptCenter = new PointF();
-            ptCenter.X = ((Single)(Rect.Left + Rect.Right)) / 2;
-            ptCenter.Y = ((Single)(Rect.Top + Rect.Bottom)) / 2;
+            ptCenter.X = (Rect.Left + Rect.Right) / 2;
+            ptCenter.Y = (Rect.Top + Rect.Bottom) / 2;
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
@@ -1205,7 +1205,7 @@ namespace ZalmeLix
                         }
                     }
                 }
-                return (Single)MaxValue;
+                return MaxValue;
             }
             catch
             {
@@ -1231,8 +1231,8 @@ namespace ZalmeLix
             Single SlopDot5;
             Single Value;
             PointF ptCenter = new PointF();
-            ptCenter.X = ((Single)(Rect.Left + Rect.Right)) / 2;
-            ptCenter.Y = ((Single)(Rect.Top + Rect.Bottom)) / 2;
+            ptCenter.X = (Rect.Left + Rect.Right) / 2;
+            ptCenter.Y = (Rect.Top + Rect.Bottom) / 2;
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
@@ -1279,7 +1279,7 @@ namespace ZalmeLix
                         }
                     }
                 }
-                return (Single)MaxValue;
+                return MaxValue;
             }
             catch
             {
@@ -1306,8 +1306,8 @@ namespace ZalmeLix
             Single SlopDot5;
             Single Value;
             PointF ptCenter = new PointF();
-            ptCenter.X = ((Single)(Rect.Left + Rect.Right)) / 2;
-            ptCenter.Y = ((Single)(Rect.Top + Rect.Bottom)) / 2;
+            ptCenter.X = (Rect.Left + Rect.Right) / 2;
+            ptCenter.Y = (Rect.Top + Rect.Bottom) / 2;
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
@@ -1369,8 +1369,8 @@ namespace ZalmeLix
             Single SlopDot5;
             Single Value;
             PointF ptCenter = new PointF();
-            ptCenter.X = ((Single)(Rect.Left + Rect.Right)) / 2;
-            ptCenter.Y = ((Single)(Rect.Top + Rect.Bottom)) / 2;
+            ptCenter.X = (Rect.Left + Rect.Right) / 2;
+            ptCenter.Y = (Rect.Top + Rect.Bottom) / 2;
             double ptCenterR2 = Math.Pow(((Rect.Right - Rect.Left + 1) / 2.0), 2);
             double ptCenterC2 = Math.Pow(((Rect.Bottom - Rect.Top + 1) / 2.0), 2);
             Rectangle DetRect;
@@ -1568,8 +1568,8 @@ namespace ZalmeLix
                                 AvgLocal = GetBlockAvg(ImgArr, DetRect);
                                 if (AvgLocal > 0)
                                 {
-                                    localMin = (Int16)Math.Min((Single)localMin, AvgLocal);
-                                    localMax = (Int16)Math.Max((Single)localMax, AvgLocal);
+                                    localMin = (Int16)Math.Min(localMin, AvgLocal);
+                                    localMax = (Int16)Math.Max(localMax, AvgLocal);
                                     localTotal += AvgLocal;
                                     localCount++;
                                 }
@@ -1583,8 +1583,8 @@ namespace ZalmeLix
                         {
                             outerTotal += tup.Item1;
                             outerCount += tup.Item2;
-                            outerMin = (Int16)Math.Min(tup.Item3, outerMin);
-                            outerMax = (Int16)Math.Max(tup.Item4, outerMax);
+                            outerMin = Math.Min(tup.Item3, outerMin);
+                            outerMax = Math.Max(tup.Item4, outerMax);
                         }
                     });
 
@@ -1643,9 +1643,9 @@ namespace ZalmeLix
             {
                 for (int k = 0; k <= TrisY.GetUpperBound(0); k++)
                 {
-                    xx = ((Single)TrisX[k, j]) * factor;
-                    yy = ((Single)TrisY[k, j]) * factor;
-                    zz = ((Single)TrisZ[k, j]) * factor;
+                    xx = TrisX[k, j] * factor;
+                    yy = TrisY[k, j] * factor;
+                    zz = TrisZ[k, j] * factor;
                     if ((GammaFactor != 1) & (GammaFactor!=0) & (yy > 0))
                     {
                         var val = (Single)Math.Pow(yy, GammaFactor) / yy;

@@ -73,7 +73,7 @@ namespace ZalmeLix.Fourier
             {
                 for (int x = 0; x < sx; x++)
                 {
-                    G[k] = (float)H[x, y] * F[k];
+                    G[k] = H[x, y] * F[k];
                     k++;
                 }
             }

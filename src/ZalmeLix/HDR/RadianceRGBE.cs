@@ -107,7 +107,7 @@ namespace ZalmeLix.HDR
             {
                 // When every channel is below the smallest positive double, which includes zero
                 // and negative values, the pixel becomes four zero bytes.
-                xyze[RGBE_DATA_RED] = (byte)(xyze[RGBE_DATA_GREEN] = xyze[RGBE_DATA_BLUE] = xyze[3] = 0);
+                xyze[RGBE_DATA_RED] = xyze[RGBE_DATA_GREEN] = xyze[RGBE_DATA_BLUE] = xyze[3] = 0;
             }
             else
             {
@@ -117,11 +117,11 @@ namespace ZalmeLix.HDR
                 // a maximum of 4 gives exp 3 as well, so 4 becomes 128.
                 int exp = (int)(Math.Floor(Math.Log(maxVal, 2))) + 1;
 
-                maxVal = ((double)256) / Math.Pow(((double)2), (double)exp);
+                maxVal = 256 / Math.Pow(2, exp);
 
-                xyze[0] = (byte)((double)red * maxVal);
-                xyze[1] = (byte)((double)green * maxVal);
-                xyze[2] = (byte)((double)blue * maxVal);
+                xyze[RGBE_DATA_RED] = (byte)(red * maxVal);
+                xyze[RGBE_DATA_GREEN] = (byte)(green * maxVal);
+                xyze[RGBE_DATA_BLUE] = (byte)(blue * maxVal);
                 xyze[3] = (byte)(exp + 128);
             }
         }
