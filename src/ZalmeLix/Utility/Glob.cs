@@ -85,14 +85,11 @@ namespace ZalmeLix.Utility
                 int diagAllIndex = 0;
 
                 // calc initial minimum distances to any corner of screen
-                double originDist2Part = Math.Sqrt(Math.Pow(globList[0].Center.X, 2.0) + Math.Pow(globList[0].Center.Y, 2.0));
-                // The names do not match the corners: minDist tracks the corner (0, NumRows),
-                // maxDist tracks (NumCols, 0) and mixDist tracks (NumCols, NumRows); the first
-                // item seeds all four minima.
-                double minDist2Part = Math.Sqrt(Math.Pow(globList[0].Center.X, 2.0) + Math.Pow(globList[0].Center.Y - NumRows, 2.0));
-                double maxDist2Part = Math.Sqrt(Math.Pow(globList[0].Center.X - NumCols, 2.0) + Math.Pow(globList[0].Center.Y, 2.0));
-                double mixDist2Part = Math.Sqrt(Math.Pow(globList[0].Center.X - NumCols, 2.0) + Math.Pow(globList[0].Center.Y - NumRows, 2.0));
-                double dist2Part;
+                double originDist = Math.Sqrt(Math.Pow(globList[0].Center.X, 2.0) + Math.Pow(globList[0].Center.Y, 2.0));
+                double bottomLeftDist = Math.Sqrt(Math.Pow(globList[0].Center.X, 2.0) + Math.Pow(globList[0].Center.Y - NumRows, 2.0));
+                double topRightDist = Math.Sqrt(Math.Pow(globList[0].Center.X - NumCols, 2.0) + Math.Pow(globList[0].Center.Y, 2.0));
+                double bottomRightDist = Math.Sqrt(Math.Pow(globList[0].Center.X - NumCols, 2.0) + Math.Pow(globList[0].Center.Y - NumRows, 2.0));
+                double dist;
 
                 globList[0].index = 0;
                 samples.Add(globList[0]);
@@ -100,35 +97,35 @@ namespace ZalmeLix.Utility
                 for (int i = 1; i < globList.Count; i++)
                 {
                     //distance to tl corner
-                    dist2Part = Math.Sqrt(Math.Pow(globList[i].Center.X, 2.0) + Math.Pow(globList[i].Center.Y, 2.0));
-                    if (dist2Part < originDist2Part)
+                    dist = Math.Sqrt(Math.Pow(globList[i].Center.X, 2.0) + Math.Pow(globList[i].Center.Y, 2.0));
+                    if (dist < originDist)
                     {
                         originIndex = i;
-                        originDist2Part = dist2Part;
+                        originDist = dist;
                     }
 
-                    //distarce to bl corner
-                    dist2Part = Math.Sqrt(Math.Pow(globList[i].Center.X, 2.0) + Math.Pow(globList[i].Center.Y - NumRows, 2.0));
-                    if (dist2Part < minDist2Part)
+                    //distance to bl corner
+                    dist = Math.Sqrt(Math.Pow(globList[i].Center.X, 2.0) + Math.Pow(globList[i].Center.Y - NumRows, 2.0));
+                    if (dist < bottomLeftDist)
                     {
                         diagYIndex = i;
-                        minDist2Part = dist2Part;
+                        bottomLeftDist = dist;
                     }
 
                     //distance to tr corner
-                    dist2Part = Math.Sqrt(Math.Pow(globList[i].Center.X - NumCols, 2.0) + Math.Pow(globList[i].Center.Y, 2.0));
-                    if (dist2Part < maxDist2Part)
+                    dist = Math.Sqrt(Math.Pow(globList[i].Center.X - NumCols, 2.0) + Math.Pow(globList[i].Center.Y, 2.0));
+                    if (dist < topRightDist)
                     {
                         diagXIndex = i;
-                        maxDist2Part = dist2Part;
+                        topRightDist = dist;
                     }
 
                     //distance to br corner
-                    dist2Part = Math.Sqrt(Math.Pow(globList[i].Center.X - NumCols, 2.0) + Math.Pow(globList[i].Center.Y - NumRows, 2.0));
-                    if (dist2Part < mixDist2Part)
+                    dist = Math.Sqrt(Math.Pow(globList[i].Center.X - NumCols, 2.0) + Math.Pow(globList[i].Center.Y - NumRows, 2.0));
+                    if (dist < bottomRightDist)
                     {
                         diagAllIndex = i;
-                        mixDist2Part = dist2Part;
+                        bottomRightDist = dist;
                     }
 
                     // Each index is set to the item's list position, so the later index
