@@ -215,7 +215,7 @@ namespace ZalmeLix
 
             for (int i = 0; i < size; i++)
                 ave1flat += SearchArr[i];
-            for (int i = (size - 0); i < 2 * size; i++)
+            for (int i = size; i < 2 * size; i++)
                 ave2flat += SearchArr[i];
             int sizecount = SearchArr.Length - size;
             for (int i = size; i < sizecount; i++)
@@ -1709,7 +1709,7 @@ namespace ZalmeLix
                             }
                         }
                     }
-                    for (int l = 2; l >= 0; l += -1)
+                    for (int l = 2; l >= 0; l--)
                     {
                         RGBValues[i] = Result[l];
                         i++;
